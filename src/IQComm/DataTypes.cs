@@ -137,4 +137,19 @@ namespace IQComm
             return this.MemberwiseClone();
         }
     }
+
+    /// <summary>
+    /// Comport timeouts: a frame whose next byte does not come within the interbyte timeout is dropped
+    /// </summary>
+    [Serializable]
+    public class IQComportSettings : ICloneable
+    {
+        public int InterbyteTimeoutMS = 50;                             ///< Interbyte timeout in ms after connecting
+        public int ConnectInterbyteTimeoutMS = 100;                     ///< Interbyte timeout in ms while connecting
+
+        public object Clone()
+        {
+            return this.MemberwiseClone();
+        }
+    }
 }

@@ -24,15 +24,15 @@ namespace IQMaster
         public bool UploadEnable;
 
         /// <summary>
-        /// Writes Inactive and then restores the state read first, so the data storage setting ends
-        /// as before while passing through Inactive; the order of the two writes matters.
+        /// Writes Cleared and then restores the state read first, so the data storage setting ends
+        /// as before while passing through Cleared; the order of the two writes matters.
         /// </summary>
         public static void clearDS(IQCommunication IQComm)
         {
             List<byte> data = IQComm.readIQCommPar(IQPar.IQParDSActivState);
             DSActivState dsActiveVal = (DSActivState)data[0];
             data = new List<byte>();
-            data.Add((byte)IQMaster.DSActivState.Inactive);
+            data.Add((byte)DSActivState.Cleared);
             IQComm.writeIQCommPar(IQPar.IQParDSActivState, data);
             data = new List<byte>();
             data.Add((byte)dsActiveVal);

@@ -109,7 +109,7 @@ namespace IQTool
                         newdata.Add((byte)Data);
                         break;
                     case IOLDataType.int8:
-                        newdata.Add((byte)Data);
+                        newdata.Add((byte)(sbyte)Data);
                         break;
                     case IOLDataType.uint16:
                         // BitConverter output is reversed to get most significant byte first, as

@@ -3,12 +3,6 @@ namespace IQTool
     using IQComm;
     using System;
 
-    public enum IQCommIfaceType
-    {
-        Comport,
-        Ethernet
-    }
-
     /// <summary>
     /// Gets a 16-bit error code together with its message text.
     /// </summary>

@@ -116,7 +116,8 @@ namespace IQTool
         /// Inactive is 0, so it is the default value of this enum.
         /// </summary>
         Inactive,
-        Active
+        Active,
+        NoIndication
     }
 
     /// <summary>

@@ -14,4 +14,4 @@ mkdir "$work/home"
 packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
 HOME="$work/home" IQTOOL_PTY_BOX="$work/box" IQTOOL_PTY_TOOL="$work/tool" LD_PRELOAD="$work/libptyioctl.so" \
   mono "$packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" \
-  tests/IQTool.Tests/bin/Release/net48/IQTool.Tests.dll -parallel none "$@"
+  tests/IQTool.Tests/bin/Release/net48/IQTool.Tests.dll -parallel none -noappdomain "$@"

@@ -153,6 +153,28 @@ namespace IQTool.Tests
         }
 
         [Fact]
+        public void EditedISDUIsWrittenToTheBoxAndRefusedWhenTooLong()
+        {
+            Device device = WithTwoISDUs();
+            Assert.True(device.Connect(NewComm()));
+            device.Download();
+            // as ISDUWindow's OK does for an edit written to the device
+            ISDUSubIndex edited = (ISDUSubIndex)device.ISDUList.All.First().Clone();
+            edited.DataStr = "0A:0B:0C";
+            device.IQCommDev.IQComm.SetISDUValue(edited.Index, edited.SubIndex, edited.Data);
+            edited.Submit();
+            device.ISDUList.RemoveISDU(edited.Index, edited.SubIndex, false);
+            device.ISDUList.AddISDU(edited);
+            Assert.Equal(new List<byte> { 0x0A, 0x0B, 0x0C }, device.IQCommDev.IQComm.GetISDUValue(0x40, 1));
+            Assert.Equal("0A:0B:0C", device.ISDUList.All.First().DataStr);
+
+            edited.DataStr = "01:02:03:04:05";
+            IQCommException e = Assert.Throws<IQCommException>(() => device.IQCommDev.IQComm.SetISDUValue(edited.Index, edited.SubIndex, edited.Data));
+            Assert.Equal(0x170b, e.ErrCode);
+            Assert.Throws<IQException>(() => edited.Submit());
+        }
+
+        [Fact]
         public void RemovingAWholeIndexAndOneSubindex()
         {
             ISDUList list = WithTwoISDUs().ISDUList;

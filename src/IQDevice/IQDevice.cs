@@ -124,6 +124,7 @@ namespace IQDevice
             if (IQCommDev.IQComm != null) IQCommDev.IQComm.Disconnect();
             Logger.logString("Disconnected");
             showIndication();
+            if (Disconnected != null) Disconnected();
         }
 
         public string GetStackVersion()

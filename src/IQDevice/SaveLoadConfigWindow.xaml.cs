@@ -8,6 +8,7 @@ namespace IQDevice
     /// <summary>
     /// Asks for a file and saves the given device to it, or loads a device from it. After a load
     /// IQDevice holds the loaded model; it stays null when loading is cancelled or fails.
+    /// SaveLoadPath is set only when the save or load succeeded.
     /// </summary>
     public partial class SaveLoadConfigWindow : Window
     {
@@ -34,17 +35,18 @@ namespace IQDevice
 
         private void OkButton_Click(object sender, RoutedEventArgs e)
         {
-            SaveLoadPath = PathTextBox.Text;
+            string path = PathTextBox.Text;
             try
             {
-                if (isSave) IQDevice.SaveToFile(SaveLoadPath);
-                else IQDevice = IQDevice.LoadFromFile(SaveLoadPath);
+                if (isSave) IQDevice.SaveToFile(path);
+                else IQDevice = IQDevice.LoadFromFile(path);
             }
             catch (Exception exc)
             {
                 MessageBox.Show(this, "Can not " + (isSave ? "save" : "load") + " configuration: " + exc.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
+            SaveLoadPath = path;
             Close();
         }
 

@@ -45,10 +45,8 @@ namespace IQDevice
             PDInDataControl.DataEntered += delegate() { setPDInButton_Click(this, null); };
 
 
-            // Runs after the event controls are set up; the indicator is bound to the device that
-            // is current after SetModel.
+            // Runs after the event controls are set up; SetModel gives the indicator to the model.
             SetModel(IQDevice);
-            IQDevice.setIOLinkCommIndicator(IOLinkIndControl);
         }
 
         public void SetOwner(Window _owner) { owner = _owner; }
@@ -56,9 +54,9 @@ namespace IQDevice
 
         
         /// <summary>
-        /// Swaps in a new device model: rebinding DataContext, rebuilding the tree and pointing
-        /// both process data editors at the new model's buffers. Without the editor rebinding they
-        /// would keep editing the previous model's data.
+        /// Swaps in a new device model: rebinding DataContext, rebuilding the tree, pointing both
+        /// process data editors at the new model's buffers and giving it the IO-Link indicator.
+        /// Without the editor rebinding they would keep editing the previous model's data.
         /// </summary>
         private void SetModel(IQDevice _IQDevice)
         {
@@ -68,6 +66,7 @@ namespace IQDevice
 
             PDInDataControl.Data  = IQDevice.PDIn;
             PDOutDataControl.Data = IQDevice.PDOut;
+            IQDevice.setIOLinkCommIndicator(IOLinkIndControl);
 
             IQDevice.UpdateView();
         }
@@ -177,12 +176,13 @@ namespace IQDevice
         {
             SaveLoadConfigWindow IQDeviceWindow = new SaveLoadConfigWindow(false, null);
             // The window is modeless, so its result is read on close; a null device means nothing
-            // was loaded. The current logger is handed over so the log carries on across the model
-            // swap.
+            // was loaded. The old model is disconnected first, and the current logger is handed over
+            // so the log carries on across the model swap.
             IQDeviceWindow.Closed += delegate(object s, EventArgs e1)
                 {
                     if (IQDeviceWindow.IQDevice != null)
                     {
+                        IQDevice.Disconnect();
                         IQDeviceWindow.IQDevice.Logger = IQDevice.Logger;
                         SetModel(IQDeviceWindow.IQDevice);
                         IQDevice.Logger.logString("New configuration is loaded from file: " + IQDeviceWindow.SaveLoadPath);
@@ -193,9 +193,13 @@ namespace IQDevice
         private void SaveConfigButton_Click(object sender, RoutedEventArgs e)
         {
             SaveLoadConfigWindow configWindow = new SaveLoadConfigWindow(true, IQDevice);
+            // The window is modeless, so the save is logged on close; the path stays null when
+            // nothing was saved.
+            configWindow.Closed += delegate(object s, EventArgs e1)
+                {
+                    if (configWindow.SaveLoadPath != null) IQDevice.Logger.logString("New configuration is saved to file: " + configWindow.SaveLoadPath);
+                };
             configWindow.Owner = owner; configWindow.Show();
-            // Show returns at once, so this check runs before the user has chosen a file.
-            if (configWindow.IQDevice != null) IQDevice.Logger.logString("New configuration is saved to file: " + configWindow.SaveLoadPath);
         }
 
         #endregion

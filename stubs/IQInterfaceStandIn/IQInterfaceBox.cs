@@ -2,9 +2,9 @@
 // without the hardware. The box is a device and is not rebuilt here: this class only keeps the
 // state that its commands set (IQ parameters, power byte, master and device status, process data,
 // OD data, events, OD requests, ISDU storage, direct mode octets, flash buffers) and answers each
-// command from that state. It serves the frames of IQCommunication over TCP on 127.0.0.1 or on a
-// serial line (a socat pty) and answers the UDP discovery request. It refuses every upgrade code
-// (0x1205): that check is the box's and stays in force.
+// command from that state. It serves the frames of IQCommunication over TCP on Address (127.0.0.1
+// unless set) or on a serial line (a socat pty) and answers the UDP discovery request on Address.
+// It refuses every upgrade code (0x1205): that check is the box's and stays in force.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -37,6 +37,8 @@ namespace IQInterfaceStandIn
         public Dictionary<int, List<byte>> FlashBlocks = new Dictionary<int, List<byte>>();
         public byte Power;
         public List<byte> DirectMode = new List<byte>();
+        /// <summary>The local address that the TCP listener and the discovery socket bind</summary>
+        public IPAddress Address = IPAddress.Loopback;
 
         private readonly object sync = new object();
         private readonly Dictionary<IQPar, List<byte>> pars = new Dictionary<IQPar, List<byte>>();
@@ -373,11 +375,11 @@ namespace IQInterfaceStandIn
 
         #region transport
 
-        /// <summary>Listens on 127.0.0.1:port (0 = a free port) and returns the port</summary>
+        /// <summary>Listens on Address:port (0 = a free port) and returns the port</summary>
         public int StartTcp(int port)
         {
             running = true;
-            listener = new TcpListener(IPAddress.Loopback, port);
+            listener = new TcpListener(Address, port);
             listener.Start();
             Background(() =>
             {
@@ -406,11 +408,11 @@ namespace IQInterfaceStandIn
             Background(() => Serve(serial.BaseStream));
         }
 
-        /// <summary>Answers the discovery request {0,1,0,246} on UDP 30718 of 127.0.0.1 with 30 bytes, MAC in 24-29</summary>
+        /// <summary>Answers the discovery request {0,1,0,246} on UDP 30718 of Address with 30 bytes, MAC in 24-29</summary>
         public void StartDiscovery()
         {
             running = true;
-            udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, DiscoveryPort));
+            udp = new UdpClient(new IPEndPoint(Address, DiscoveryPort));
             Background(() =>
             {
                 while (running)

@@ -151,9 +151,9 @@ namespace IQComm {
 		/// <param name="command"></param>
 		public List<byte> SendRecvCommand(IQCommChannel channel, byte command, List<byte> data, out ushort errorCode) {
 			errorCode=0;
-			// The length byte carries data.Count+2, so 254 data bytes is the most that still fits
+			// The length byte carries data.Count+2, so 253 data bytes is the most that still fits
 			// in one byte.
-			if (data.Count>254) throw new IQCommException("send bytes number is too large");
+			if (data.Count>253) throw new IQCommException("send bytes number is too large");
 			List<byte> sendData=new List<byte>();
 			// Frame layout: length, channel ORed with checksum, command, data; the length counts
 			// channel and command bytes too.

@@ -163,7 +163,11 @@ namespace IQComm
                 }
             }
             catch
-            { ; }
+            {
+                // A failing port or handler ends reception, so the port is closed and IsConnected
+                // turns false instead of the reads silently stopping.
+                serial.Close();
+            }
         }
     }
 }

@@ -45,32 +45,39 @@ namespace IQComm
                 if (udpClient != null) { udpClient.Close(); }
                 yield break;
             }
-            // Each reply is yielded as it arrives. A caller that stops early leaves the socket
-            // open until the enumerator is disposed or collected.
-            while (true)
+            // Each reply is yielded as it arrives. A caller that stops early disposes the
+            // enumerator, which closes the socket in the finally block.
+            try
             {
-                IPEndPoint respondedIPEndPoint = new IPEndPoint(IPAddress.Any, 0);
-                byte[] rspBytes;
-                try
+                while (true)
                 {
-                    rspBytes = udpClient.Receive(ref respondedIPEndPoint);
-                }
-                catch (SocketException)
-                {
-                    if (udpClient != null) { udpClient.Close(); }
-                    break;
-                }
+                    IPEndPoint respondedIPEndPoint = new IPEndPoint(IPAddress.Any, 0);
+                    byte[] rspBytes;
+                    try
+                    {
+                        rspBytes = udpClient.Receive(ref respondedIPEndPoint);
+                    }
+                    catch (SocketException)
+                    {
+                        if (udpClient != null) { udpClient.Close(); }
+                        break;
+                    }
 
-                IQEthernetConnectionInfo foundEthernetConnection = new IQEthernetConnectionInfo();
-                foundEthernetConnection.iqInterfaceIPEndPoint = respondedIPEndPoint;
-                // The reply's source address is kept, but the TCP port is fixed at 10001. The
-                // broadcast port is not reused.
-                foundEthernetConnection.iqInterfaceIPEndPoint.Port = 10001;
-                // The reply must hold at least 30 bytes. A shorter one throws ArgumentException,
-                // which is not caught here.
-                foundEthernetConnection.iqMacAddr = new PhysicalAddress(new List<byte>(rspBytes).GetRange(24, 6).ToArray());
+                    IQEthernetConnectionInfo foundEthernetConnection = new IQEthernetConnectionInfo();
+                    foundEthernetConnection.iqInterfaceIPEndPoint = respondedIPEndPoint;
+                    // The reply's source address is kept, but the TCP port is fixed at 10001. The
+                    // broadcast port is not reused.
+                    foundEthernetConnection.iqInterfaceIPEndPoint.Port = 10001;
+                    // The reply must hold at least 30 bytes. A shorter one throws ArgumentException,
+                    // which is not caught here.
+                    foundEthernetConnection.iqMacAddr = new PhysicalAddress(new List<byte>(rspBytes).GetRange(24, 6).ToArray());
 
-                yield return foundEthernetConnection;
+                    yield return foundEthernetConnection;
+                }
+            }
+            finally
+            {
+                udpClient.Close();
             }
         }
 
@@ -207,6 +214,11 @@ namespace IQComm
                 // This short pause after closing runs only if a connection was open.
                 Thread.Sleep(100);
             }
+            else if (tcp != null)
+            {
+                // A client that never connected, or whose connection ended, still holds a socket.
+                tcp.Close();
+            }
             isFirstByte = true;
             tcp = null;
             messageReceived = null;
@@ -238,8 +250,8 @@ namespace IQComm
 
                 if (isFirstByte)
                 {
-                    // A zero-byte read means the stream closed. The read is re-armed, and the loop
-                    // ends once IsConnected turns false.
+                    // A zero-byte read means the box closed the stream, so the connection is closed
+                    // too and IsConnected turns false.
                     if (numberOfBytesRead == 1) // first byte in package
                     {
                         // A length byte of 0 issues a zero-length read, which completes at once.
@@ -256,7 +268,7 @@ namespace IQComm
                     }
                     else
                     {
-                        tcp.GetStream().BeginRead(this.firstByte, 0, 1, tcpRecvCallBack, tcp.GetStream());
+                        tcp.Close();
                     }
                 }
                 else
@@ -266,6 +278,10 @@ namespace IQComm
                         if (messageReceived != null) { messageReceived(new List<byte>(recvBuffer)); }
                         isFirstByte = true;
                         tcp.GetStream().BeginRead(this.firstByte, 0, 1, tcpRecvCallBack, tcp.GetStream());
+                    }
+                    else if (numberOfBytesRead == 0) // the box closed the stream within a frame
+                    {
+                        tcp.Close();
                     }
                     else // less bytes even if it should be more of them
                     {
@@ -277,7 +293,11 @@ namespace IQComm
                 }
             }
             catch
-            { ; }
+            {
+                // A reset connection or a failing handler ends reception, so the connection is
+                // closed and IsConnected turns false instead of the reads silently stopping.
+                ((NetworkStream)ar.AsyncState).Close();
+            }
         }
     }
 }

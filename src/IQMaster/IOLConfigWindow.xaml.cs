@@ -150,8 +150,8 @@ namespace IQMaster
             try
             {
                 iolConfig.DeviceID = Convert.ToUInt32(DeviceIDTextBox.Text);
-                // 0x1000000 itself passes; only larger values are refused.
-                if (iolConfig.DeviceID > 0x1000000) 
+                // The Device ID has 24 bits, so 0x1000000 and larger values are refused.
+                if (iolConfig.DeviceID >= 0x1000000) 
                 {
                     MessageBox.Show(this, "Wrong Device ID. It should be less than " + 0x1000000, "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
                     return;

@@ -39,7 +39,7 @@ namespace IQTool
 
         /// <summary>
         /// Zero means any length is accepted; otherwise SetData pads shorter values with leading
-        /// zeros and rejects longer ones.
+        /// zeros (trailing ones for text) and rejects longer ones.
         /// </summary>
         public int FixedByteLength { get { return fixedByteLength; } set { fixedByteLength = value; } }
         public bool IsError { get { return isError; } }
@@ -135,13 +135,13 @@ namespace IQTool
 
                 // Example with fixedByteLength 4 and uint16 0x1234: [0x12, 0x34] gains two leading
                 // zeros and becomes [0x00, 0x00, 0x12, 0x34], which still decodes to the same
-                // number.
+                // number. Text gets its zeros at the end, since decoding stops at the first zero.
                 if (fixedByteLength != 0 && newdata.Count < fixedByteLength)
                 {
                     int padCount = fixedByteLength - newdata.Count;
                     for (int i = 0; i < padCount; i++)
                     {
-                        newdata.Insert(0, 0);
+                        newdata.Insert(type == IOLDataType.str ? newdata.Count : 0, 0);
                     }
                 }
                 // Only values longer than the fixed length can get here after padding, e.g. a
@@ -345,15 +345,14 @@ namespace IQTool
         }
 
         /// <summary>
-        /// Tells whether the stored byte count can be decoded as the type. arr is not listed, so
-        /// GetData(arr) always returns null, while GetDataString formats arr through
-        /// ByteListToString.
+        /// Tells whether the stored byte count can be decoded as the type.
         /// </summary>
         public bool IsTypeToGet(IOLDataType type)
         {
             switch (type)
             {
                 case IOLDataType.hexar:
+                case IOLDataType.arr:
                 case IOLDataType.hex:
                 case IOLDataType.str:
                 case IOLDataType.bin:
@@ -383,8 +382,8 @@ namespace IQTool
             return false;
         }
         /// <summary>
-        /// Collects every type readable at the current length; for 2 bytes that is hexar, hex, str,
-        /// bin, int16 and uint16.
+        /// Collects every type readable at the current length; for 2 bytes that is hexar, arr, hex,
+        /// str, bin, int16 and uint16.
         /// </summary>
         private List<IOLDataType> GetTypeList()
         {

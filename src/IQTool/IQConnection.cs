@@ -79,14 +79,15 @@ namespace IQTool
         /// <summary>Returns if this object is equal to another IQConnection object</summary>
         public override bool Equals(object obj)
         {
-            // True only when base.Equals and the field comparison in == both hold.
-            return base.Equals(obj) && this == (IQConnection)obj;
+            // The field comparison in ==, which ignores the fields of the unused interface.
+            return this == (obj as IQConnection);
         }
 
         /// <summary>Returns a hash code for this object</summary>
         public override int GetHashCode()
         {
-            return base.GetHashCode() + 127 * Comport.GetHashCode() + 263 * iqIP.GetHashCode() + 491 * iqPort.GetHashCode();
+            // Only the fields that == compares, so equal connections give equal codes.
+            return IQCommType == IQCommIfaceType.Comport ? 127 * Comport.GetHashCode() : 263 * iqIP.GetHashCode() + 491 * iqPort.GetHashCode();
         }
 
         /// <summary>Returns if a is equal to b</summary>

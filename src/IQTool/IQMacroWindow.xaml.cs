@@ -122,6 +122,13 @@ namespace IQTool
 			}
 			else
 			{
+				// The group switched to while recording may already hold a macro of this name; the
+				// recording goes on until another group is selected.
+				if (MacroGroup.ContainsKey(MacroNameTextBox.Text))
+				{
+					MessageBox.Show("Macro with such name already exists in this group", "Can not save macro", MessageBoxButton.OK, MessageBoxImage.Error);
+					return;
+				}
 				StartStopButton.Content = "Start";
 				DelayButton.IsEnabled = false;
 				DelayTextBox.IsEnabled = false;
@@ -130,12 +137,12 @@ namespace IQTool
 
 
 				// The save path uses the group selected when Stop is clicked; if saving fails, the
-				// macro is neither listed nor kept in memory, and the name box stays disabled
-				// because only addMacro re-enables it.
+				// macro is neither listed nor kept in memory, and the name box is enabled again.
 				IQMacro macro = MacroPerformer.StopWriteMacro();
 				
 				if (!macro.saveToXML(macrosPath + GroupComboBox.SelectedItem + "\\" + macro.Name + ".xml"))
 				{
+					MacroNameTextBox.IsEnabled = true;
 					MessageBox.Show("Can not save macro file. Try to run the tool as administrator or copy/install it to other folder", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
 					return;
 				}
@@ -249,8 +256,9 @@ namespace IQTool
 						MessageBoxButton.OK,
 						MessageBoxImage.Error);
 				}
-				// Mirrors the growth rule in addMacro so the window shrinks by one row height.
-				if (Height <= 800)
+				// The window shrinks by one row height only while fewer rows are left than grew it in
+				// addMacro.
+				if (initHeight + 30 * MacroListPanel.Children.Count < Height)
 				{
 					Height -= 30;
 				}
@@ -325,6 +333,16 @@ namespace IQTool
 		}
 		private void AddGroupButton_Click(object sender, RoutedEventArgs e)
 		{
+			// An empty or dotted name, or one with a path character, would point the group at the
+			// macros folder itself or outside it, which deleting the group would then wipe.
+			if (GroupNameTextBox.Text.Trim('.', ' ') == "" || GroupNameTextBox.Text.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
+			{
+				MessageBox.Show("Wrong macro group name " + GroupNameTextBox.Text,
+					"Can not add macro group",
+					MessageBoxButton.OK,
+					MessageBoxImage.Error);
+				return;
+			}
 			if (MacroGroups.ContainsKey(GroupNameTextBox.Text))
 			{
 				MessageBox.Show("Macro group " + GroupNameTextBox.Text + " already exists", 
@@ -347,6 +365,7 @@ namespace IQTool
 					"Error",
 					MessageBoxButton.OK,
 					MessageBoxImage.Error);
+				return;
 			}
 			Dictionary<string, IQMacro> macrosDict = new Dictionary<string, IQMacro>();
 			MacroGroups.Add(GroupNameTextBox.Text, macrosDict);

@@ -26,8 +26,8 @@ namespace IQTool {
 		protected uint getBitField(string fieldName) {
 			int shift=0;
 			foreach(BitField bitfield in bitfields) {
-				// The mask is built in int, so a field 32 bits wide would not give a full mask.
-				if (bitfield.Name==fieldName) return (uint)((ulval >> shift) & ((1<<bitfield.BitNumber)-1));
+				// The mask is built in ulong, so a field 32 bits wide gets a full mask.
+				if (bitfield.Name==fieldName) return (uint)((ulval >> shift) & ((1UL<<bitfield.BitNumber)-1));
 				shift+=bitfield.BitNumber;
 			}
 			throw new ArgumentException("no such bit field "+fieldName);
@@ -37,10 +37,10 @@ namespace IQTool {
 			int shift=0;
 			foreach(BitField bitfield in bitfields) {
 				if (bitfield.Name==fieldName) {
-					uint mask=~(uint)(((1<<bitfield.BitNumber)-1) << shift);
-					// val is not masked to the field width, so larger values spill into the fields
+					uint mask=~(uint)(((1UL<<bitfield.BitNumber)-1) << shift);
+					// val is cut to the field width, so larger values do not spill into the fields
 					// above.
-					ulval=(uint)((ulval & mask) | (val << shift));
+					ulval=(uint)((ulval & mask) | ((val << shift) & ~mask));
 					return;
 				}
 				shift+=bitfield.BitNumber;

@@ -109,6 +109,8 @@ namespace IQTool
             if (!FlashData.checkBinMagicNumbers(IQIntBytes) ||
                 !FlashData.checkBinMagicNumbers(IQMonBytes)) 
             {
+                // The rejected image is dropped, so Update asks for a correct file again.
+                IQIntBytes = null; IQMonBytes = null;
                 MessageBox.Show("Wrong bin file magic numbers", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
@@ -162,8 +164,8 @@ namespace IQTool
             UpdateBootloader = false;
             for (int i=0; i<4; ++i) {
 
-                // version in bin file is older than in device
-                if (binBootVersion[i] < BootVersion[i])
+                // version in bin file is older than in device: the first part that differs decides
+                if (binBootVersion[i] < BootVersion[i] && binBootVersion.Take(i).SequenceEqual(BootVersion.Take(i)))
                 {
                     // Any answer other than Yes, including Cancel or closing the box, aborts
                     // before the worker starts.
@@ -181,8 +183,8 @@ namespace IQTool
                     UpdateBootloader = true;
                 }
 
-                // version in bin file is older than in device
-                if (binApplVersion[i] < ApplVersion[i])
+                // version in bin file is older than in device: the first part that differs decides
+                if (binApplVersion[i] < ApplVersion[i] && binApplVersion.Take(i).SequenceEqual(ApplVersion.Take(i)))
                 {
                     if (MessageBox.Show("Bin file has application with old version. Are you sure to continue? (bin: v" + binApplVersion[0] + "." + binApplVersion[1] + "." + binApplVersion[2] + "." + binApplVersion[3] +
                                                                                     ", device: v" + ApplVersion[0] + "." + ApplVersion[1] + "." + ApplVersion[2] + "." + ApplVersion[3] + ")",
@@ -214,6 +216,8 @@ namespace IQTool
             ApplVersion = iqcomm.readIQCommPar(IQPar.IQParApplVersion).ToArray();
             BootVersion = iqcomm.readIQCommPar(IQPar.IQParBootVersion).ToArray();
             IQProductInfoControl.IQProductInfo = new IQProductInfo(iqcomm.readIQCommPar(IQPar.IQParProductInfo));
+            // the new object is disabled too, as in the constructor
+            IQProductInfoControl.IQProductInfo.IsEnabled = false;
             CustomerNumber = IQProductInfoControl.IQProductInfo.CustomerNumber;
 
             return true;

@@ -123,17 +123,18 @@ namespace IQTool
         public static IQMacro operator +(IQMacro macro, IQAction action) { macro.Actions.Add(action); return macro; }
 
         /// <summary>
-        /// Any failure, including an unwritable path, is reported only as false; the writer is left
-        /// open if serialization throws.
+        /// Any failure, including an unwritable path, is reported only as false; the writer is closed
+        /// in any case.
         /// </summary>
         public Boolean saveToXML(String path)
         {
             try
             {
                 XmlSerializer serializer = new XmlSerializer(typeof(IQMacro));
-                TextWriter writer = new StreamWriter(path);
-                serializer.Serialize(writer, this);
-                writer.Close();
+                using (TextWriter writer = new StreamWriter(path))
+                {
+                    serializer.Serialize(writer, this);
+                }
                 return true;
             }
             catch { return false; }
@@ -147,10 +148,10 @@ namespace IQTool
             try
             {
                 XmlSerializer serializer = new XmlSerializer(typeof(IQMacro));
-                TextReader reader = new StreamReader(path);
-                IQMacro macro = (IQMacro)serializer.Deserialize(reader);
-                reader.Close();
-                return macro;
+                using (TextReader reader = new StreamReader(path))
+                {
+                    return (IQMacro)serializer.Deserialize(reader);
+                }
             }
             catch { return null; }
         }

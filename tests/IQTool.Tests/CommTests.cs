@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using IQComm;
 using Xunit;
 
@@ -66,6 +68,29 @@ namespace IQTool.Tests
             Assert.False(comm.isIolinkPowerOn());
             comm.writeDirectMode(new List<byte> { 0x12, 0x34 }, out err);
             Assert.Equal(new List<byte> { 0x12, 0x34 }, comm.readDirectMode(out err));
+            // 254 data bytes and the channel and command bytes no longer fit the length byte
+            IQCommException e = Assert.Throws<IQCommException>(() => comm.writeDirectMode(new List<byte>(new byte[254]), out err));
+            Assert.Contains("too large", e.Message);
+        }
+
+        [Fact]
+        public void ClosedOrFailedReceptionEndsTheConnection()
+        {
+            IQCommunication comm = Connected();
+            Box.Stop();
+            Assert.True(SpinWait.SpinUntil(() => !comm.IsConnected, 2000), "the box closed the connection");
+
+            TcpListener peer = new TcpListener(IPAddress.Loopback, 0);
+            peer.Start();
+            IQCommunication deaf = new IQCommunication(new IQEthernet((IPEndPoint)peer.LocalEndpoint), new IQCommSettings());
+            deaf.Connect(() => true);
+            using (TcpClient box = peer.AcceptTcpClient())
+            {
+                // empty frames, which the handler cannot read
+                box.GetStream().Write(new byte[] { 0, 0 }, 0, 2);
+                Assert.True(SpinWait.SpinUntil(() => !deaf.IsConnected, 2000), "the handler failed");
+            }
+            peer.Stop();
         }
 
         [Fact]

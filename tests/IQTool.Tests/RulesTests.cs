@@ -46,6 +46,14 @@ namespace IQTool.Tests
         }
 
         [Fact]
+        public void TextShorterThanTheFixedLengthIsPaddedAtTheEnd()
+        {
+            IOLData data = new IOLData { FixedByteLength = 4, Type = IOLDataType.str, StringData = "AB" };
+            Assert.Equal(new List<byte> { 0x41, 0x42, 0, 0 }, data.HexArrData);
+            Assert.Equal("AB", data.StringData);
+        }
+
+        [Fact]
         public void EventParsedThenPackedGivesTheSameBytes()
         {
             List<byte> bytes = new List<byte> { 0xEC, 0x12, 0x34 };

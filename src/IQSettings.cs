@@ -124,17 +124,17 @@ IQTool
 				}
 			}
 
-			IQConnection finded = searchIQ(tryConnectAction, searchComports, searchLan);
-			if (finded == null)
+			IQConnection found = searchIQ(tryConnectAction, searchComports, searchLan);
+			if (found == null)
 			{
 				return null;
 			}
 
-			// This compares references, so a newly found connection always differs and is always
-			// saved.
-			if (LastConnection != finded)
+			// The operator compares the fields, so only a connection that differs from the last one
+			// is stored and saved.
+			if (LastConnection != found)
 			{
-				LastConnection = finded;
+				LastConnection = found;
 				try
 				{
 					SaveToXmlFile();
@@ -143,7 +143,7 @@ IQTool
 				{
 				}
 			}
-			return GetCommunication(finded);
+			return GetCommunication(found);
 		}
 
 		/// <summary>
@@ -212,10 +212,10 @@ IQTool
 
 		public static IQSettings LoadFromXmlFile()
 		{
-			XmlSerializer xsResp = new XmlSerializer(typeof(IQSettings));
-			using(TextReader trResp = new StreamReader(settingsPath))
+			XmlSerializer serializer = new XmlSerializer(typeof(IQSettings));
+			using(TextReader reader = new StreamReader(settingsPath))
 			{
-				return ((IQSettings)xsResp.Deserialize(trResp));
+				return ((IQSettings)serializer.Deserialize(reader));
 			}
 		}
 

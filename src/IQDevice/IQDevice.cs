@@ -99,20 +99,20 @@ namespace IQDevice
 
         #region IQTabModelIface
 
-        public bool Connect(IQCommunication IQComport)
+        public bool Connect(IQCommunication IQComm)
         {
             try
             {
-                string name = IQComport.Connect();
-                IQComport.writeIQCommPar(IQPar.IQParIQIOperMode, new List<byte> { (byte)IQOperMode.IOLDevice });
-                IQCommDev.Start(IQComport);
+                string name = IQComm.Connect();
+                IQComm.writeIQCommPar(IQPar.IQParIQIOperMode, new List<byte> { (byte)IQOperMode.IOLDevice });
+                IQCommDev.Start(IQComm);
                 Logger.logString("Connected to " + name + " in device mode");
                 showIndication();
                 return true;
             }
             catch (Exception e)
             {
-                IQComport.Disconnect();
+                IQComm.Disconnect();
                 Logger.logString("Can not connect: " + e.Message);
                 return false;
             }

@@ -174,21 +174,21 @@ namespace IQDevice
 
         private void LoadConfigButton_Click(object sender, RoutedEventArgs e)
         {
-            SaveLoadConfigWindow IQDeviceWindow = new SaveLoadConfigWindow(false, null);
+            SaveLoadConfigWindow loadWindow = new SaveLoadConfigWindow(false, null);
             // The window is modeless, so its result is read on close; a null device means nothing
             // was loaded. The old model is disconnected first, and the current logger is handed over
             // so the log carries on across the model swap.
-            IQDeviceWindow.Closed += delegate(object s, EventArgs e1)
+            loadWindow.Closed += delegate(object s, EventArgs e1)
                 {
-                    if (IQDeviceWindow.IQDevice != null)
+                    if (loadWindow.IQDevice != null)
                     {
                         IQDevice.Disconnect();
-                        IQDeviceWindow.IQDevice.Logger = IQDevice.Logger;
-                        SetModel(IQDeviceWindow.IQDevice);
-                        IQDevice.Logger.logString("New configuration is loaded from file: " + IQDeviceWindow.SaveLoadPath);
+                        loadWindow.IQDevice.Logger = IQDevice.Logger;
+                        SetModel(loadWindow.IQDevice);
+                        IQDevice.Logger.logString("New configuration is loaded from file: " + loadWindow.SaveLoadPath);
                     }
                 };
-            IQDeviceWindow.Owner = owner; IQDeviceWindow.Show();
+            loadWindow.Owner = owner; loadWindow.Show();
         }
         private void SaveConfigButton_Click(object sender, RoutedEventArgs e)
         {

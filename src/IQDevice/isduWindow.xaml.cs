@@ -18,15 +18,15 @@ IQDevice
 
 		private ISDUSubIndex ISDUSubIndex;
 
-		private IQCommunication iqComport;
+		private IQCommunication iqComm;
 
-		public ISDUWindow (ISDUList _ISDUList, ISDUSubIndex _ISDUSubIndex, ISDUAction _action, IQCommunication _iqComport)
+		public ISDUWindow (ISDUList _ISDUList, ISDUSubIndex _ISDUSubIndex, ISDUAction _action, IQCommunication _iqComm)
 		{
 			ISDUList = _ISDUList;
 			// Works on a clone, so Cancel or a failed OK leaves the list entry untouched.
 			ISDUSubIndex = (ISDUSubIndex)_ISDUSubIndex.Clone ();
 			ISDUSubIndex.Action = _action;
-			iqComport = _iqComport;
+			iqComm = _iqComm;
 
 			InitializeComponent ();
 
@@ -57,7 +57,7 @@ IQDevice
 					{
 						if (IsSetToDeviceCheckBox.IsChecked.Value)
 						{
-							iqComport.SetISDUValue(ISDUSubIndex.Index, ISDUSubIndex.SubIndex, ISDUSubIndex.Data);
+							iqComm.SetISDUValue(ISDUSubIndex.Index, ISDUSubIndex.SubIndex, ISDUSubIndex.Data);
 						}
 					}
 					ISDUSubIndex.Submit();

@@ -60,10 +60,10 @@ namespace IQMaster
             data = IQComm.readIQCommPar(IQPar.IQParDeviceSernum);
             // First byte is the declared length; bytes stop early at the first zero, so padded
             // serial numbers lose their trailing zeros.
-            byte sernumLenght = data[0];
+            byte sernumLength = data[0];
             data.RemoveAt(0);
             StringBuilder sernum = new StringBuilder();
-            for (int i = 0; i < sernumLenght; i++)
+            for (int i = 0; i < sernumLength; i++)
             {
                 if (data[i] == 0)
                     break;

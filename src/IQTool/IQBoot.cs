@@ -95,7 +95,7 @@ namespace IQTool
                                     try 
                                 {
                                     // The upgrade code is sent as the data of this command.
-                                    iqcomm.SendRecvCommand(ch, IQCommCmds.cmdIQInfoGettype, upgradeCode, out iqCommErrCode);
+                                    iqcomm.SendRecvCommand(ch, IQCommCmds.cmdIQInfoUpgradeModes, upgradeCode, out iqCommErrCode);
                                 }
                                 catch(IQCommException e)
                                 {

@@ -16,6 +16,6 @@ namespace IQTool
         /// <summary>
         /// Carries the upgrade code; the box checks it.
         /// </summary>
-        public const byte cmdIQInfoGettype = (byte)IQCommandBoot.UPGRADE_MODES;
+        public const byte cmdIQInfoUpgradeModes = (byte)IQCommandBoot.UPGRADE_MODES;
     }
 }

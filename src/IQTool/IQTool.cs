@@ -31,7 +31,7 @@ namespace IQTool
         /// <summary>
         /// Initialize IQComm members and and activate event handlers
         /// </summary>
-        bool Connect(IQCommunication IQComport);
+        bool Connect(IQCommunication IQComm);
         /// <summary>
         /// Close connection
         /// </summary>

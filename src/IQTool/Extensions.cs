@@ -29,13 +29,5 @@ namespace IQTool
             bits.CopyTo(bytes, 0);
             return new List<byte>(bytes);
         }
-
-        /// <summary>
-        /// Runs the action on each item.
-        /// </summary>
-        public static void Map<T>(this List<T> list, Action<T> action)
-        {
-            list.ForEach(action);
-        }
     }
 }

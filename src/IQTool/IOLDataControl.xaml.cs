@@ -123,7 +123,7 @@ namespace IQTool
 
     private void UpdateDataList()
     {
-      iolData.DataList.Map(data =>
+      iolData.DataList.ForEach(data =>
       {
         data.Type = (IOLDataType)TypeComboBox.SelectedItem;
       });

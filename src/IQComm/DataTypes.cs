@@ -83,7 +83,7 @@ namespace IQComm
         {
             // Expects at least three bytes: qualifier, then the code high byte, then the low byte;
             // a shorter list throws.
-            Byte qual = (Byte)_event[0];
+            Byte qual = _event[0];
             int instance = qual & 7;
             if (instance == 0 || instance > 4)
                 this.Instance = IOLEventInstance.Unknown;

@@ -316,7 +316,7 @@ namespace IQComm {
 			} catch (Exception ex) {
 				// The outer message names the parameter; errorCode stays 0 unless the device
 				// returned an error response.
-				throw new IQCommException(errorCode,((IQPar)number).ToString()+" can not be written, "+ex.Message);
+				throw new IQCommException(errorCode,number.ToString()+" can not be written, "+ex.Message);
 			}
 		}
 
@@ -327,7 +327,7 @@ namespace IQComm {
 			try {
 				return SendRecvCommand(IQCommChannel.IOLink,IQCommand.ReadIQPar,sendData, out errorCode);
 			} catch (Exception ex) {
-				throw new IQCommException(errorCode,((IQPar)number).ToString()+" can not be read, "+ex.Message);
+				throw new IQCommException(errorCode,number.ToString()+" can not be read, "+ex.Message);
 			}
 		}
 		

@@ -1,5 +1,4 @@
-namespace
-IQDevice
+namespace IQDevice
 {
 	using System;
 	using System.Windows;

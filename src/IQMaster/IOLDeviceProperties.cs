@@ -85,8 +85,7 @@ namespace IQMaster
         /// </summary>
         private byte pdBitToBytes(byte bitNum)
         {
-            byte ret = 0;
-            ret = (byte)(bitNum >> 3);
+            byte ret = (byte)(bitNum >> 3);
             if ((bitNum - (ret << 3)) != 0)
                 ret++;
             return ret;

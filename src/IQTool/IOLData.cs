@@ -57,17 +57,12 @@ namespace IQTool
             return StringData;
         }
 
-        Action ap;
-        /// <summary>
-        /// Adds and removes handlers with a compare-and-swap loop, retrying until no other thread
-        /// has replaced the delegate between the read and the swap.
-        /// </summary>
-        public event Action Changed { add { Action tmp; Action nxt = ap; do { tmp = nxt; Action nw = (Action)Delegate.Combine(tmp, value); nxt = Interlocked.CompareExchange<Action>(ref ap, nw, tmp); } while(nxt != tmp);} remove { Action tmp; Action nxt = ap; do { tmp = nxt; Action nw = (Action)Delegate.Remove(tmp, value); nxt = Interlocked.CompareExchange<Action>(ref ap, nw, tmp); } while(nxt != tmp); } }
+        public event Action Changed;
         
         public void OnChanged()
         {
-            if(ap != null)
-                ap();
+            if(Changed != null)
+                Changed();
         }
 
         /// <summary>
@@ -252,7 +247,7 @@ namespace IQTool
                         return new BitArray(data.ToArray());
                     case IOLDataType.Bool:
                         // Any non-zero byte reads as true, not just the 0xFF that SetData writes.
-                        return data[0] == 0 ? false : true;
+                        return data[0] != 0;
                     case IOLDataType.uint8:
                         return data[0];
                     case IOLDataType.int8:

@@ -1,7 +1,3 @@
-using System_IO = System.IO;
-using System_Text = System.Text;
-using System_Threading = System.Threading;
-
 namespace IQTool
 {
     /// <summary>

@@ -1,5 +1,4 @@
-namespace
-IQTool
+namespace IQTool
 {
 	using System;
 	using System.Collections.Generic;

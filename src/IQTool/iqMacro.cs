@@ -67,7 +67,7 @@ namespace IQTool
             {
                 // Names need not be unique; only the first match is returned, and null comes back
                 // when none match.
-                List<IQActionArg> args = this.Args.FindAll(delegate(IQActionArg arg) { return (arg.Name == argName) ? true : false; });
+                List<IQActionArg> args = this.Args.FindAll(delegate(IQActionArg arg) { return arg.Name == argName; });
                 if (args.Count <= 0) return null;
                 return args[0];
             }
@@ -105,7 +105,7 @@ namespace IQTool
             {
                 // With duplicate action names only the first is reachable here; perform still runs
                 // every action in list order.
-                List<IQAction> acts = this.Actions.FindAll(delegate(IQAction action) { return (action.Name == actionName) ? true : false; });
+                List<IQAction> acts = this.Actions.FindAll(delegate(IQAction action) { return action.Name == actionName; });
                 if (acts.Count <= 0) return null;
                 return acts[0];
             }

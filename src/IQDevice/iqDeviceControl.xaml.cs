@@ -204,7 +204,7 @@ namespace IQDevice
 
         #endregion
 
-        #region Rigth panel events
+        #region Right panel events
 
         private void comLogTextBox_TextChanged(Object sender, TextChangedEventArgs e)
         {

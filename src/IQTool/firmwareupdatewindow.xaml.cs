@@ -263,9 +263,9 @@ namespace IQTool
             }
             catch (IQCommException E)
             {
-                // Error code 4614 from the iqMonitor step is treated as success, the same as in
+                // ChNotSupportedErrCode from the iqMonitor step is treated as success, the same as in
                 // UpgradeButton_Click. Every other error reaches UpdateComplete through e.Error.
-                if (E.ErrCode != 4614)
+                if (E.ErrCode != IQBoot.ChNotSupportedErrCode)
                 {
                     throw;
                 }
@@ -386,9 +386,9 @@ namespace IQTool
             }
             catch (Exception E)
             {
-                // Code 4614 on iqMonitor is reported as a success, but the window is left open in
-                // that case.
-                if (E is IQCommException && ((IQCommException)E).ErrCode == 4614)
+                // ChNotSupportedErrCode on iqMonitor is reported as a success, but the window is
+                // left open in that case.
+                if (E is IQCommException && ((IQCommException)E).ErrCode == IQBoot.ChNotSupportedErrCode)
                 {
                     MessageBox.Show(this, "Device upgrade has been successfully completed", "Info", MessageBoxButton.OK, MessageBoxImage.Information);
                 }

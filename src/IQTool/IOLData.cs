@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Windows;
-using System.Threading;
 using System.Windows.Controls;
 
 namespace IQTool
